@@ -439,7 +439,7 @@ namespace StandingStonesOfValheim
 
     // Which of the loaded locations are standing stones, and which kind (all of them when no kind
     // is given); needs the server's location list.
-    internal static List<ZoneSystem.LocationInstance> Instances(Stone only)
+    internal static List<ZoneSystem.LocationInstance> Instances(Stone only = null)
     {
       var list = new List<ZoneSystem.LocationInstance>();
       foreach (ZoneSystem.LocationInstance instance in ZoneSystem.instance.GetLocationList())

@@ -5,6 +5,7 @@
  */
 using System;
 using System.Linq;
+using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;

@@ -288,6 +288,7 @@ namespace StandingStonesOfValheim
                 // hint can be sent.
                 ZRoutedRpc.instance.Register(KillRpc, (long sender) => HealIfBlessed());
                 Hints.RegisterRpcs();
+                Commands.RegisterRpcs();
             }
         }
 

@@ -53,8 +53,8 @@ namespace StandingStonesOfValheim
         {
             base.ModifyRaiseSkill(skill, ref value);
             Stone stone = Stone;
-            // Only stones of the Always kind that list this skill add P(0) to the raise amount.
-            if (stone != null && stone.Kind == StoneKind.Always && Array.IndexOf(stone.Skills, skill) >= 0) value += stone.P(0);
+            // Only Path stones that list this skill add P(0) to the raise amount.
+            if (stone != null && stone.Kind == StoneKind.Path && Array.IndexOf(stone.Skills, skill) >= 0) value += stone.P(0);
         }
 
         /// <summary>

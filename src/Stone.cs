@@ -107,14 +107,14 @@ namespace StandingStonesOfValheim
         /// The index is the position in this stone's Values array. Reordering a stone's values
         /// changes what every index means, and an index past the end throws.
         /// </summary>
-        internal float V(int index)
+        internal float V(int index = 0)
         {
             StoneValue value = Values[index];
             return value.Entry != null ? value.Entry.Value : value.Default;
         }
 
         // A percentage, as the part it is
-        internal float P(int index) { return V(index) / 100f; }
+        internal float P(int index = 0) { return V(index) / 100f; }
 
         // The effect text, its {0} - {n} slots filled with the stone's numbers
         internal string EffectText()
@@ -228,9 +228,9 @@ namespace StandingStonesOfValheim
                 "ssov_land_meadows",
                 Rune.Tiwaz,
                 new Skills.SkillType[] {
-                    Skills.SkillType.Swords, Skills.SkillType.Knives, Skills.SkillType.Clubs,
-                    Skills.SkillType.Polearms, Skills.SkillType.Spears, Skills.SkillType.Axes,
-                    Skills.SkillType.Unarmed, Skills.SkillType.Blocking,
+                    global::Skills.SkillType.Swords, global::Skills.SkillType.Knives, global::Skills.SkillType.Clubs,
+                    global::Skills.SkillType.Polearms, global::Skills.SkillType.Spears, global::Skills.SkillType.Axes,
+                    global::Skills.SkillType.Unarmed, global::Skills.SkillType.Blocking,
                 },
                 new StoneValue[] { Gain() },
                 Gift("Flint", 10, "DeerHide", 5)),
@@ -258,14 +258,14 @@ namespace StandingStonesOfValheim
                 Heightmap.Biome.BlackForest,
                 "ssov_land_blackforest",
                 Rune.Ingwaz,
-                new Skills.SkillType[] { Skills.SkillType.WoodCutting, Skills.SkillType.Pickaxes, Skills.SkillType.Fishing, Skills.SkillType.Farming },
+                new Skills.SkillType[] { global::Skills.SkillType.WoodCutting, global::Skills.SkillType.Pickaxes, global::Skills.SkillType.Fishing, global::Skills.SkillType.Farming },
                 new StoneValue[] { Gain() }, Gift("Copper", 10, "TrollHide", 2)),
 
             new Stone("Ullr", StoneKind.Path,
                 Heightmap.Biome.BlackForest,
                 "ssov_land_blackforest",
-                Rune.Wunjo,
-                new Skills.SkillType[] { Skills.SkillType.Bows, Skills.SkillType.Crossbows, Skills.SkillType.Sneak },
+                Rune.Eihwaz,
+                new Skills.SkillType[] { global::Skills.SkillType.Bows, global::Skills.SkillType.Crossbows, global::Skills.SkillType.Sneak },
                 new StoneValue[] { Gain() }, Gift("Copper", 10, "TrollHide", 2)),
 
             new Stone("Hel", StoneKind.Cost,
@@ -330,8 +330,8 @@ namespace StandingStonesOfValheim
             new Stone("Odin", StoneKind.Path,
                 Heightmap.Biome.Mistlands,
                 "ssov_land_mistlands",
-                Rune.Raidho,
-                new Skills.SkillType[] { Skills.SkillType.ElementalMagic, Skills.SkillType.BloodMagic },
+                Rune.Ansuz,
+                new Skills.SkillType[] { global::Skills.SkillType.ElementalMagic, global::Skills.SkillType.BloodMagic },
                 new StoneValue[] { Gain() }, Gift("Eitr", 5, "BlackCore", 1)),
 
             new Stone("Freyja", StoneKind.Daily,

@@ -57,6 +57,10 @@ namespace BepInEx
         }
     }
 
+}
+
+namespace BepInEx.Configuration
+{
     public struct KeyboardShortcut
     {
         private readonly KeyCode[] keys;

@@ -357,7 +357,7 @@ public class ZDOMan
         zdo.m_valid = false;
         m_objectsByID.Remove(zdo.m_id);
         ZNetView view = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
-        if (view != null) Object.Destroy(view.gameObject);
+        if (view != null) UnityEngine.Object.Destroy(view.gameObject);
     }
 
     public IEnumerable<ZDO> All() { return new List<ZDO>(m_objectsByID.Values); }
@@ -371,6 +371,7 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() { return zdo != null && zdo.IsValid(); }
     public bool IsOwner() { return IsValid() && zdo.IsOwner(); }
     public ZDO GetZDO() { return zdo; }
+    public void SetZDO(ZDO record) { zdo = record; }
 }
 
 // The game's prefabs by name and hash, and the objects standing for the world's records.
@@ -390,7 +391,7 @@ public class ZNetScene
     public GameObject Spawn(string prefabName, Vector3 position, Quaternion rotation)
     {
         GameObject prefab = GetPrefab(prefabName);
-        GameObject go = Object.Instantiate(prefab, position, rotation);
+        GameObject go = UnityEngine.Object.Instantiate(prefab, position, rotation);
         go.name = prefab.name;
         go.SetActive(true);
         ZNetView view = go.GetComponent<ZNetView>() ?? go.AddComponent<ZNetView>();
@@ -402,7 +403,7 @@ public class ZNetScene
     public GameObject Restore(ZDO zdo)
     {
         GameObject prefab = GetPrefab(zdo.m_prefab);
-        GameObject go = Object.Instantiate(prefab, zdo.m_position, Quaternion.identity);
+        GameObject go = UnityEngine.Object.Instantiate(prefab, zdo.m_position, Quaternion.identity);
         go.name = prefab.name;
         go.SetActive(true);
         ZNetView view = go.GetComponent<ZNetView>() ?? go.AddComponent<ZNetView>();

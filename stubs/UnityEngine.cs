@@ -218,6 +218,8 @@ namespace UnityEngine
         internal static readonly List<Object> destroyQueue = new List<Object>();
         private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
 
+        public static IEnumerable<MonoBehaviour> Behaviours { get { return live.ToArray(); } }
+
         public static void Tick(float deltaTime)
         {
             Time.deltaTime = deltaTime;
