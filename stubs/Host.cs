@@ -50,22 +50,25 @@ public class Game : MonoBehaviour
         Debug.Log(m_playerName + " spawned at " + go.transform.position.ToString("F0"));
     }
 
+    // The profile is saved when the player comes back, after everything that runs on death.
     internal void OnLocalPlayerDied(Player player)
     {
-        SavePlayerProfile();
+        dead = player;
         respawnAt = Time.time + 3f;
         UnityEngine.Object.Destroy(player.gameObject);
     }
 
+    private Player dead;
+
     private void Update()
     {
-        if (respawnAt >= 0f && Time.time >= respawnAt) { respawnAt = -1f; SpawnPlayer(); }
+        if (respawnAt >= 0f && Time.time >= respawnAt) { respawnAt = -1f; SavePlayerProfile(dead); SpawnPlayer(); }
     }
 
-    public void SavePlayerProfile()
+    public void SavePlayerProfile(Player player = null)
     {
-        Player player = Player.m_localPlayer;
-        if (player == null || string.IsNullOrEmpty(m_saveFolder)) return;
+        player = player ?? Player.m_localPlayer;
+        if ((object)player == null || string.IsNullOrEmpty(m_saveFolder)) return;
         Directory.CreateDirectory(Path.GetDirectoryName(ProfilePath));
         var lines = new List<string>();
         Vector3 p = player.IsDead() ? m_spawnPoint : player.transform.position;
@@ -196,7 +199,7 @@ public class Terminal : MonoBehaviour
         new ConsoleCommand("look", "[radius] - what is near, with its hover text", a => Look(a.Length > 1 ? F(a[1]) : 12f));
         new ConsoleCommand("use", "[alt] - use what is nearest, within 10 m (alt: with the alternative key held)", a => Use(a.Length > 1 && a[1] == "alt"));
         new ConsoleCommand("key", "name - press a key for one frame (E, Escape, H...)", a => Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), a[1], true)));
-        new ConsoleCommand("wait", "seconds - let time pass", a => { for (float t = 0f; t < F(a[1]); t += 0.1f) Engine.Tick(0.1f); a.Context.AddString("Day " + EnvMan.instance.GetDay() + (EnvMan.IsNight() ? ", night" : ", day")); });
+        new ConsoleCommand("wait", "seconds - let time pass (in real time while connected to others)", a => { for (float t = 0f; t < F(a[1]); t += 0.1f) { Engine.Tick(0.1f); if (ZNet.instance.m_peers.Count > 0) System.Threading.Thread.Sleep(100); } a.Context.AddString("Day " + EnvMan.instance.GetDay() + (EnvMan.IsNight() ? ", night" : ", day")); });
         new ConsoleCommand("hit", "damage [frost] [block] - a creature strikes you", a => Struck(F(a[1]), a.FullLine.Contains("frost"), a.FullLine.Contains("block")));
         new ConsoleCommand("die", "- you die", a => Struck(100000f, false, false));
         new ConsoleCommand("spawn", "distance - an enemy appears that far away", a => Spawn(F(a[1])));
@@ -205,6 +208,8 @@ public class Terminal : MonoBehaviour
         new ConsoleCommand("eat", "name health seconds - eat a food", a => Me().Eat(a[1], F(a[2]), 20f, 0f, F(a[3])));
         new ConsoleCommand("build", "piece - build a piece of the Hammer in front of you", a => Build(string.Join(" ", a.Args.Skip(1))));
         new ConsoleCommand("ward", "- a ward of another player here", a => { var w = new GameObject("guard_stone"); w.transform.position = Me().transform.position; w.AddComponent<PrivateArea>().m_owner = 1; a.Context.AddString("A ward stands here."); });
+        new ConsoleCommand("run", "- run, or walk again", a => { Me().m_running = !Me().m_running; a.Context.AddString(Me().m_running ? "Running." : "Walking."); });
+        new ConsoleCommand("sneak", "- sneak, or stand up again", a => { Me().m_crouching = !Me().m_crouching; a.Context.AddString(Me().m_crouching ? "Sneaking." : "Standing."); });
         new ConsoleCommand("status", "- your health, effects and what they change", a => Status());
         new ConsoleCommand("rest", "comfort - rest by a fire", a => { Me().m_comfortLevel = int.Parse(a[1]); var se = Me().GetSEMan().AddStatusEffect("Rested".GetStableHashCode(), true) as SE_Rested; if (se != null) se.UpdateTTL(); });
         new ConsoleCommand("effect", "name - a status effect of the game (Cold, Freezing...)", a => Me().GetSEMan().AddStatusEffect(a[1].GetStableHashCode(), true));
