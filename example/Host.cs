@@ -82,6 +82,7 @@ public static class Host
         db.m_StatusEffects.Add(Effect<SE_Stats>("Freezing", "Freezing", s => { s.m_healthRegenMultiplier = 0f; s.m_healthPerTick = -1f; s.m_speedModifier = -0.1f; }));
         db.m_StatusEffects.Add(Effect<SE_Stats>("CorpseRun", "Corpse run", s => s.m_speedModifier = 0.2f));
         db.m_StatusEffects.Add(Effect<SE_Rested>("Rested", "Rested", s => s.m_healthRegenMultiplier = 1.5f));
+        Localization.instance.AddWord("msg_privatezone", "This area is protected.");
         GUIManager.CustomGUIFront = new GameObject("CustomGUIFront", typeof(RectTransform));
 
         // BepInEx loads the plug-in; Jotunn tells it when the game's prefabs are there.
