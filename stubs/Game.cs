@@ -165,7 +165,6 @@ public class Player : Humanoid
     public int m_comfortLevel = 1;
     public float m_maxCarryWeight = 300f, m_baseHealthRegen = 1f;
     public Ship m_controlledShip;
-    private bool inputBlocked;
 
     protected override void Awake() { base.Awake(); s_players.Add(this); }
 
@@ -193,8 +192,7 @@ public class Player : Humanoid
     // The game calls this once the player stands in the world.
     public void OnSpawned() { UpdateKnownRecipesList(); }
 
-    public bool TakeInput() { return !inputBlocked && !Jotunn.Managers.GUIManager.IsInputBlocked; }
-    public void SetInputBlocked(bool blocked) { inputBlocked = blocked; }
+    public bool TakeInput() { return !Jotunn.Managers.GUIManager.IsInputBlocked; }
 
     public void Eat(string name, float health, float stamina, float eitr, float time)
     {
@@ -383,7 +381,7 @@ public class ItemDrop : MonoBehaviour
 {
     public class ItemData
     {
-        public class SharedData { public string m_name = ""; public float m_blockPower; public float m_food, m_foodStamina, m_foodEitr, m_foodBurnTime; }
+        public class SharedData { public string m_name = ""; public float m_blockPower; }
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
         public float GetBlockPower(float skillFactor) { return m_shared.m_blockPower * (1f + skillFactor * 0.5f); }
@@ -424,13 +422,11 @@ public class EffectList { public GameObject[] m_effectPrefabs = new GameObject[0
 
 public class Piece : MonoBehaviour
 {
-    public class Requirement { public ItemDrop m_resItem; public int m_amount; public bool m_recover; }
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, Furniture }
+    public class Requirement { public ItemDrop m_resItem; public int m_amount; }
     public string m_name = "", m_description = "";
     public Sprite m_icon;
     public EffectList m_placeEffect = new EffectList();
     public Requirement[] m_resources = new Requirement[0];
-    public PieceCategory m_category;
 }
 
 public class WearNTear : MonoBehaviour
@@ -503,7 +499,6 @@ public class BaseAI : MonoBehaviour
 {
     public static readonly List<BaseAI> BaseAIInstances = new List<BaseAI>();
     public float m_viewRange = 40f;
-    public bool m_aggressive = true;
     private Character target;
     private void Awake() { BaseAIInstances.Add(this); }
     public bool HaveTarget() { return target != null; }
@@ -513,7 +508,7 @@ public class BaseAI : MonoBehaviour
     {
         Character me = GetComponent<Character>();
         if (me == null || me.IsDead()) { BaseAIInstances.Remove(this); return; }
-        Player closest = m_aggressive ? Player.GetClosestPlayer(transform.position, m_viewRange) : null;
+        Player closest = Player.GetClosestPlayer(transform.position, m_viewRange);
         target = closest != null && IsEnemy(me, closest) ? closest : null;
         if (target != null && Vector3.Distance(transform.position, target.transform.position) > 2f)
         {
@@ -549,11 +544,9 @@ public class TerrainModifier : MonoBehaviour
 public class MessageHud
 {
     public enum MessageType { TopLeft = 1, Center = 2 }
-    public static readonly List<string> Shown = new List<string>();
     internal static void Show(MessageType type, string text)
     {
         string line = "[" + type + "] " + (Localization.instance != null ? Localization.instance.Localize(text) : text);
-        Shown.Add(line);
         Debug.Log(line);
     }
 }
@@ -561,13 +554,13 @@ public class MessageHud
 public class Minimap : MonoBehaviour
 {
     public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4 }
-    public class PinData { public string m_name; public PinType m_type; public Vector3 m_pos; public Sprite m_icon; public bool m_save, m_checked; public long m_ownerID; }
+    public class PinData { public string m_name; public PinType m_type; public Vector3 m_pos; public Sprite m_icon; }
     public static Minimap instance;
     public readonly List<PinData> m_pins = new List<PinData>();
     private void Awake() { instance = this; }
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID, Splatform.PlatformUserID author)
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name };
         m_pins.Add(pin);
         return pin;
     }

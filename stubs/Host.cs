@@ -92,13 +92,15 @@ public class Game : MonoBehaviour
         File.WriteAllLines(WorldPath, lines);
     }
 
-    // Reads a saved world back; false when there is none yet. Returns the seed in seed.
+    private string[] saved;
+
+    // Reads a saved world's seed and id; false when there is none yet. RestoreWorld puts back the rest.
     public bool LoadWorld(out int seed, out long uid)
     {
         seed = 0; uid = 0;
         if (!File.Exists(WorldPath)) return false;
-        string[] lines = File.ReadAllLines(WorldPath);
-        foreach (string line in lines)
+        saved = File.ReadAllLines(WorldPath);
+        foreach (string line in saved)
         {
             string[] parts = line.Split('\t');
             if (parts[0] == "seed") seed = int.Parse(parts[1]);
@@ -110,7 +112,7 @@ public class Game : MonoBehaviour
     public void RestoreWorld()
     {
         ZoneSystem zones = ZoneSystem.instance;
-        foreach (string line in File.ReadAllLines(WorldPath))
+        foreach (string line in saved)
         {
             string[] parts = line.Split('\t');
             switch (parts[0])
@@ -152,31 +154,25 @@ public class Terminal : MonoBehaviour
     public class ConsoleCommand
     {
         public readonly string Command, Description;
-        public readonly bool IsCheat, OnlyServer;
+        public readonly bool IsCheat;
         private readonly ConsoleEvent action;
-        private readonly ConsoleOptionsFetcher optionsFetcher;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, bool remoteCommand = false, ConsoleOptionsFetcher optionsFetcher = null)
         {
             Command = command.ToLowerInvariant();
             Description = description;
             IsCheat = isCheat;
-            OnlyServer = onlyServer;
             this.action = action;
-            this.optionsFetcher = optionsFetcher;
             commands[Command] = this;
         }
-
-        public List<string> GetTabOptions() { return optionsFetcher != null ? optionsFetcher() : new List<string>(); }
 
         public void RunAction(ConsoleEventArgs args) { action(args); }
     }
 
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
     protected static bool m_cheat;
-    public readonly List<string> m_chatBuffer = new List<string>();
 
-    public void AddString(string text) { m_chatBuffer.Add(text); Debug.Log(text); }
+    public void AddString(string text) { Debug.Log(text); }
     public bool IsCheatsEnabled() { return m_cheat; }
 
     public void TryRunCommand(string text)

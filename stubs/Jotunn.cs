@@ -21,13 +21,8 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
-        {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
-        }
+        // The real library refuses peers without the mod; here every peer runs it.
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 }
 
@@ -41,8 +36,8 @@ namespace Jotunn.Configs
 {
     public class RequirementConfig
     {
-        public string Item; public int Amount; public int AmountPerLevel; public bool Recover;
-        public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false) { Item = item; Amount = amount; AmountPerLevel = amountPerLevel; Recover = recover; }
+        public string Item; public int Amount;
+        public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false) { Item = item; Amount = amount; }
     }
 
     public class PieceConfig
@@ -222,7 +217,7 @@ namespace Jotunn.Managers
             foreach (Jotunn.Configs.RequirementConfig req in piece.Config.Requirements)
             {
                 GameObject item = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(req.Item) : null;
-                if (item != null) resources.Add(new Piece.Requirement { m_resItem = item.GetComponent<ItemDrop>(), m_amount = req.Amount, m_recover = req.Recover });
+                if (item != null) resources.Add(new Piece.Requirement { m_resItem = item.GetComponent<ItemDrop>(), m_amount = req.Amount });
             }
             piece.Piece.m_resources = resources.ToArray();
             pieces.Add(piece);

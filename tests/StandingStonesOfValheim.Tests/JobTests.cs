@@ -10,10 +10,8 @@ using static StandingStonesOfValheim.Tests.World;
 
 namespace StandingStonesOfValheim.Tests
 {
-    public class JobTests
+    public class JobTests : InWorld
     {
-        public JobTests() { Fresh(); }
-
         [Fact]
         public void PluginLoadWritesTheConfigAndUsesAChangedValue()
         {

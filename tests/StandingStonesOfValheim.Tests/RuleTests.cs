@@ -7,10 +7,8 @@ using static StandingStonesOfValheim.Tests.World;
 
 namespace StandingStonesOfValheim.Tests
 {
-    public class RuleTests
+    public class RuleTests : InWorld
     {
-        public RuleTests() { Fresh(); }
-
         [Fact]
         public void StoneDataKeepsWorldValuesPerWorldReadsTheLegacyKeyAndResetsOnlyItsOwn()
         {

@@ -11,6 +11,12 @@ using Xunit;
 
 namespace StandingStonesOfValheim.Tests
 {
+    // A test class on this base starts each test with a fresh player.
+    public abstract class InWorld
+    {
+        protected InWorld() { World.Fresh(); }
+    }
+
     internal static class World
     {
         internal static string Data;
