@@ -4,14 +4,26 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using Jotunn.Managers;
 using UnityEngine;
 
 public static class Host
 {
-    // Items by prefab name, with their shown names.
-    private static readonly string[] Items = { "Stone", "Wood", "Flint", "DeerHide", "Copper", "TrollHide", "Iron", "Guck", "Silver", "WolfPelt", "BlackMetal", "LoxPelt", "Eitr", "BlackCore", "FlametalNew", "FrostCore", "Frostwood", "SerpentScale" };
+    // Items by prefab name, with their shown names: materials and small props, long weapons and
+    // tools, and shields (each blocking 4 more than the one before).
+    private static readonly string[] Items = { "Stone", "Wood", "Flint", "DeerHide", "Copper", "TrollHide", "Iron", "Guck", "Silver", "WolfPelt", "BlackMetal", "LoxPelt", "Eitr", "BlackCore", "FlametalNew", "FrostCore", "Frostwood", "SerpentScale",
+        "Tankard", "TrophyDeer", "TrophyDraugr", "TrophyWolf", "TrophyFenring", "TrophySerpent", "Fish1", "Feathers", "AmberPearl", "CapeFeather" };
+    private static readonly string[] Weapons = { "SwordBronze", "SwordSilver", "AxeBronze", "AxeJotunBane", "AxeBerzerkr", "SpearFlint", "SpearWolfFang", "Bow", "ArrowWood", "PickaxeAntler", "FishingRod", "SledgeIron", "StaffFireball", "StaffGreenRoots", "KnifeSkollAndHati", "KnifeBlackMetal" };
+    private static readonly string[] Shields = { "ShieldWood", "ShieldSilver", "ShieldBlackmetal", "ShieldFlametal" };
+    // Pieces and pickables that stones stand with, by size.
+    private static readonly Dictionary<string, Vector3> Props = new Dictionary<string, Vector3>
+    {
+        ["fire_pit"] = new Vector3(1.5f, 0.5f, 1.5f), ["piece_spinningwheel"] = new Vector3(1f, 1.5f, 0.8f), ["piece_groundtorch_wood"] = new Vector3(0.3f, 1.6f, 0.3f),
+        ["StatueThor"] = new Vector3(1f, 2.5f, 1f), ["crypt_skeleton_laying"] = new Vector3(0.6f, 0.3f, 1.8f), ["bone_stack"] = new Vector3(0.8f, 0.5f, 0.8f),
+        ["Pickable_Flax_Wild"] = new Vector3(0.4f, 1f, 0.4f), ["Pickable_Barley_Wild"] = new Vector3(0.4f, 1f, 0.4f), ["Pickable_Thistle"] = new Vector3(0.4f, 0.7f, 0.4f), ["Pickable_Dandelion"] = new Vector3(0.3f, 0.4f, 0.3f)
+    };
 
     public class Options
     {
@@ -63,18 +75,16 @@ public static class Host
         Prefab("RuneStone_Meadows", new Vector3(1f, 2.5f, 0.5f), typeof(RuneStone));
         Prefab("Rock_3", new Vector3(1.5f, 1f, 1.5f), typeof(MineRock5));
         Prefab("Beech1", new Vector3(1f, 8f, 1f), typeof(TreeBase));
-        Prefab("fire_pit", new Vector3(1.5f, 0.5f, 1.5f));
-        foreach (string prop in new[] { "SwordBronze", "ShieldWood", "AxeBronze", "SpearFlint", "Bow", "ArrowWood", "PickaxeAntler", "FishingRod", "Tankard" })
-            Prefab(prop, new Vector3(0.2f, 1.2f, 0.1f), typeof(ItemDrop));
+        foreach (KeyValuePair<string, Vector3> prop in Props) Prefab(prop.Key, prop.Value);
         GameObject wall = Prefab("stone_wall_1x1", new Vector3(1f, 1f, 0.3f), typeof(Piece), typeof(WearNTear));
         wall.GetComponent<Piece>().m_name = "$piece_stonewall1x1";
         Prefab("fx_GP_Activation", Vector3.zero);
         ObjectDB db = Root.AddComponent<ObjectDB>();
-        foreach (string item in Items)
+        foreach (string item in Items.Concat(Weapons).Concat(Shields))
         {
-            GameObject go = new GameObject(item);
-            go.transform.SetParent(PrefabManager.Container(), false);
-            go.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + item.ToLowerInvariant();
+            GameObject go = Prefab(item, Weapons.Contains(item) ? new Vector3(0.2f, 1.2f, 0.1f) : Shields.Contains(item) ? new Vector3(0.8f, 0.8f, 0.1f) : new Vector3(0.3f, 0.3f, 0.3f), typeof(ItemDrop));
+            go.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + item.ToLowerInvariant();
+            go.GetComponent<ItemDrop>().m_itemData.m_shared.m_blockPower = 4f * (Array.IndexOf(Shields, item) + 1);
             Localization.instance.AddWord("item_" + item.ToLowerInvariant(), item);
             db.m_items.Add(go);
         }

@@ -192,7 +192,7 @@ public class Terminal : MonoBehaviour
         new ConsoleCommand("devcommands", "- cheats on or off", a => { m_cheat = !m_cheat; a.Context.AddString("Dev commands: " + m_cheat); });
         new ConsoleCommand("pos", "- where you stand", a => a.Context.AddString("Position " + Me().transform.position.ToString("F1") + ", " + WorldGenerator.instance.GetBiome(Me().transform.position)));
         new ConsoleCommand("walk", "x z - walk to a spot", a => { Me().transform.position = new Vector3(F(a[1]), WorldGenerator.instance.GetHeight(F(a[1]), F(a[2])), F(a[2])); a.Context.AddString("Now at " + Me().transform.position.ToString("F1")); });
-        new ConsoleCommand("look", "[radius] - what is near, with its hover text", a => Look(a.Length > 1 ? F(a[1]) : 12f));
+        new ConsoleCommand("look", "[radius] - what is near, with its hover text, and what each stone shows", a => Look(a.Length > 1 ? F(a[1]) : 12f));
         new ConsoleCommand("use", "[alt] - use what is nearest, within 10 m (alt: with the alternative key held)", a => Use(a.Length > 1 && a[1] == "alt"));
         new ConsoleCommand("key", "name - press a key for one frame (E, Escape, H...)", a => Input.Press((KeyCode)Enum.Parse(typeof(KeyCode), a[1], true)));
         new ConsoleCommand("wait", "seconds - let time pass (in real time while connected to others)", a => { for (float t = 0f; t < F(a[1]); t += 0.1f) { Engine.Tick(0.1f); if (ZNet.instance.m_peers.Count > 0) System.Threading.Thread.Sleep(100); } a.Context.AddString("Day " + EnvMan.instance.GetDay() + (EnvMan.IsNight() ? ", night" : ", day")); });
@@ -200,7 +200,7 @@ public class Terminal : MonoBehaviour
         new ConsoleCommand("die", "- you die", a => Struck(100000f, false, false));
         new ConsoleCommand("spawn", "distance - an enemy appears that far away", a => Spawn(F(a[1])));
         new ConsoleCommand("attack", "[skill] [damage] [backstab] - strike the nearest creature", a => Attack(a.Length > 1 ? a[1] : "Swords", a.Length > 2 ? F(a[2]) : 10f, a.FullLine.Contains("backstab")));
-        new ConsoleCommand("give", "item amount - into your inventory", a => Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1));
+        new ConsoleCommand("give", "item amount - into your inventory (a shield into your left hand)", a => Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1));
         new ConsoleCommand("eat", "name health seconds - eat a food", a => Me().Eat(a[1], F(a[2]), 20f, 0f, F(a[3])));
         new ConsoleCommand("build", "piece - build a piece of the Hammer in front of you", a => Build(string.Join(" ", a.Args.Skip(1))));
         new ConsoleCommand("ward", "- a ward of another player here", a => { var w = new GameObject("guard_stone"); w.transform.position = Me().transform.position; w.AddComponent<PrivateArea>().m_owner = 1; a.Context.AddString("A ward stands here."); });
@@ -236,6 +236,7 @@ public class Terminal : MonoBehaviour
             if (light != null) extra += " light " + light.intensity.ToString("F2") + (light.enabled ? " on" : " off");
             AddString(b.GetType().Name + " on " + b.name + " at " + Vector3.Distance(b.transform.position, Me().transform.position).ToString("F1") + " m" + extra);
         }
+        foreach (Location l in Near(radius).OfType<Location>()) AddString(l.name + " shows " + string.Join(", ", l.GetComponentsInChildren<MeshRenderer>().Select(r => r.name).Distinct()));
     }
 
     private void Use(bool alt)
@@ -283,6 +284,8 @@ public class Terminal : MonoBehaviour
         GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
         if (prefab == null) { AddString("No item " + item); return; }
         Me().GetInventory().AddItem(prefab.GetComponent<ItemDrop>().m_itemData, amount);
+        // A shield goes into the left hand.
+        if (prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_blockPower > 0f) Me().m_leftItem = Me().GetInventory().GetAllItems().Last();
         AddString("Got " + amount + " " + Localization.instance.Localize(prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
     }
 
@@ -332,7 +335,7 @@ public class Terminal : MonoBehaviour
 
     private void Compendium(string text)
     {
-        TextsDialog dialog = Engine.Behaviours.OfType<TextsDialog>().FirstOrDefault() ?? new GameObject("TextsDialog").AddComponent<TextsDialog>();
+        TextsDialog dialog = Engine.Behaviours.OfType<TextsDialog>().FirstOrDefault() ?? new GameObject("TextsDialog", typeof(RectTransform)).AddComponent<TextsDialog>();
         dialog.ShowText(new TextsDialog.TextInfo("Compendium", text));
     }
 }

@@ -210,7 +210,9 @@ namespace StandingStonesOfValheim.Tests
         public void CompendiumPageShowsItsWholeText()
         {
             Choose("Tyr");
-            Do("compendium " + new string('x', 3000));
+            Plugin.DebugLog.Value = true;
+            try { Assert.Contains("Compendium text is: xxx", Do("compendium " + new string('x', 3000))); }
+            finally { Plugin.DebugLog.Value = false; }
             TextsDialog dialog = Engine.Behaviours.OfType<TextsDialog>().First();
             Assert.Equal(TMPro.TextOverflowModes.Overflow, dialog.m_textArea.overflowMode);
         }
@@ -218,7 +220,7 @@ namespace StandingStonesOfValheim.Tests
         [Fact]
         public void StonesGlowAtNightCarryRunesAndLeanTheirProps()
         {
-            Do("ssov_goto Tyr", "wait 1");
+            Do("ssov_goto Heimdall", "wait 1");
             GameObject stone = Engine.Behaviours.OfType<StandingStone>().OrderBy(s => Vector3.Distance(s.transform.position, Me.transform.position)).First().transform.parent.gameObject;
             Assert.NotEmpty(stone.GetComponentsInChildren<RuneCarving>());
             Assert.NotEmpty(stone.GetComponentsInChildren<LeanOnStone>());

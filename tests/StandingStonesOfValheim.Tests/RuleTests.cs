@@ -162,9 +162,7 @@ namespace StandingStonesOfValheim.Tests
             Do("rest 2");
             Assert.Equal((300f + 60f) * 1.5f, Me.GetSEMan().GetStatusEffects().First(e => e.name == "Rested").m_ttl, 1);
             Choose("Vidarr");
-            Me.m_leftItem = new ItemDrop.ItemData();
-            Me.m_leftItem.m_shared.m_blockPower = 10f;
-            Assert.Contains("takes 12.5 damage", Do("hit 20 block"));
+            Assert.Contains("blocks with power 3.0", Do("give ShieldWood", "hit 10 block"));
             Assert.Contains("for 12.0", Do("spawn 2", "attack Swords 10"));
             Assert.Contains("for 10.0", Do("attack Bows 10"));
             Choose("Hel");
