@@ -220,7 +220,7 @@ namespace StandingStonesOfValheim.Tests
         [Fact]
         public void StonesGlowAtNightCarryRunesAndLeanTheirProps()
         {
-            Do("ssov_goto Heimdall", "wait 1");
+            Assert.Contains("ShieldSilver, SwordSilver, piece_groundtorch_wood", Do("ssov_goto Heimdall", "wait 1", "look 10"));
             GameObject stone = Engine.Behaviours.OfType<StandingStone>().OrderBy(s => Vector3.Distance(s.transform.position, Me.transform.position)).First().transform.parent.gameObject;
             Assert.NotEmpty(stone.GetComponentsInChildren<RuneCarving>());
             Assert.NotEmpty(stone.GetComponentsInChildren<LeanOnStone>());
