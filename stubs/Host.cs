@@ -234,9 +234,9 @@ public class Terminal : MonoBehaviour
             string extra = b is Hoverable h ? ": " + h.GetHoverText().Replace("\n", " | ") : "";
             Light light = b.GetComponent<Light>();
             if (light != null) extra += " light " + light.intensity.ToString("F2") + (light.enabled ? " on" : " off");
+            if (b is Location) extra += " shows " + string.Join(", ", b.GetComponentsInChildren<MeshRenderer>().Select(r => r.name).Distinct());
             AddString(b.GetType().Name + " on " + b.name + " at " + Vector3.Distance(b.transform.position, Me().transform.position).ToString("F1") + " m" + extra);
         }
-        foreach (Location l in Near(radius).OfType<Location>()) AddString(l.name + " shows " + string.Join(", ", l.GetComponentsInChildren<MeshRenderer>().Select(r => r.name).Distinct()));
     }
 
     private void Use(bool alt)
@@ -283,10 +283,11 @@ public class Terminal : MonoBehaviour
     {
         GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
         if (prefab == null) { AddString("No item " + item); return; }
-        Me().GetInventory().AddItem(prefab.GetComponent<ItemDrop>().m_itemData, amount);
+        ItemDrop.ItemData data = prefab.GetComponent<ItemDrop>().m_itemData;
+        Me().GetInventory().AddItem(data, amount);
         // A shield goes into the left hand.
-        if (prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_blockPower > 0f) Me().m_leftItem = Me().GetInventory().GetAllItems().Last();
-        AddString("Got " + amount + " " + Localization.instance.Localize(prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
+        if (data.m_shared.m_blockPower > 0f) Me().m_leftItem = Me().GetInventory().GetAllItems().Last();
+        AddString("Got " + amount + " " + Localization.instance.Localize(data.m_shared.m_name));
     }
 
     private void Build(string name)
