@@ -521,7 +521,7 @@ namespace StandingStonesOfValheim
             if (stillShort.Count > 0)
                 Plugin.Log.LogInfo("Stones in existing worlds: no good spot left for every copy of: " + string.Join(", ", stillShort.ToArray()) + " (stones now in the world)");
             zones.SetGlobalKey(DoneKey);
-            string line = summary.Count == 0 ? "every god already had its stones; nothing added."
+            string line = summary.Count == 0 ? (stillShort.Count == 0 ? "every god already had its stones; nothing added." : "nothing added.")
                 : "added " + (inExplored + elsewhere) + " stones, " + inExplored + " in explored land and " + elsewhere + " where nobody has been yet: " + string.Join(", ", summary.ToArray()) + ".";
             Plugin.Log.LogInfo("Stones in existing worlds: " + line);
             if (context != null) context.AddString("Stones in existing worlds: " + line);

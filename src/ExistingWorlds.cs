@@ -684,7 +684,7 @@ namespace StandingStonesOfValheim
             if (!Left(zones))
             {
                 zones.SetGlobalKey(DoneKey);
-                string summary = fromThem.Count == 0 ? "every god already had its stones; nothing added." : "added " + (totalInExplored + totalUnexplored) + " stones, " + totalInExplored + " in explored land and " + totalUnexplored + " where nobody has been yet: " + string.Join(", ", fromThem.ToArray()) + ".";
+                string summary = fromThem.Count == 0 ? (shortfall.Count == 0 ? "every god already had its stones; nothing added." : "nothing added.") : "added " + (totalInExplored + totalUnexplored) + " stones, " + totalInExplored + " in explored land and " + totalUnexplored + " where nobody has been yet: " + string.Join(", ", fromThem.ToArray()) + ".";
                 Plugin.Log.LogInfo("Stones in existing worlds: " + summary);
                 if (tell != null) { tell("Stones in existing worlds: " + summary); }
             }

@@ -285,11 +285,11 @@ namespace StandingStonesOfValheim
                     return;
                 }
 
-                // Turned before measuring, so the scale below fits the turned x and z extents.
                 stone.transform.localRotation = Quaternion.Euler(0, Range(0, 360), 0);
 
-                // Scaled to a chosen height and width, whatever the rock's own size.
-                Bounds raw = LocalBounds(stone);
+                // Scaled to a chosen height and width, whatever the rock's own size. Measured in
+                // its own space, as the scale runs along its own axes and not the turned ones.
+                Bounds raw = OwnBounds(stone);
                 float height = Range(0.55f, 0.9f);
                 float width = Range(0.6f, 0.9f);
                 stone.transform.localScale = new Vector3(
@@ -469,6 +469,9 @@ namespace StandingStonesOfValheim
             Vector3 size = own.size;
             int shortest = Smallest(size);
             int longest = Largest(size);
+            // All three alike, as with no mesh at all: y is taken as the long way, so the third
+            // axis below stays an axis.
+            if (longest == shortest) longest = 1;
 
             // Thin next to the middle axis and not much longer than it is wide.
             bool shield = size[shortest] < 0.35f * size[3 - shortest - longest]
@@ -489,7 +492,7 @@ namespace StandingStonesOfValheim
 
                 away = side < 0 ? -away : away;
             }
-            else if (grasp[longest] < 0)
+            else if (grasp[longest] > 0)
             {
                 up = -up;
             }

@@ -211,8 +211,8 @@ internal static class StoneEffects
     }
   }
 
-  // Frigg's gift: food lasts longer. Player.UpdateFood decays each food by dt divided by Game.m_foodRate,
-  // so raising that divisor shrinks every decay by the same fraction - no matter which food it is.
+  // Frigg's gift: food lasts longer. Player.UpdateFood decays each food by dt times Game.m_foodRate,
+  // so lowering that rate shrinks every decay by the same fraction - no matter which food it is.
   [HarmonyPatch(typeof(Player), nameof(Player.UpdateFood))]
   private static class FoodPatch
   {
@@ -221,7 +221,7 @@ internal static class StoneEffects
       // The rate is a static shared by all players, so the original is kept for the postfix to
       // restore.
       __state = Game.m_foodRate;
-      // With a P() of 0.5 the divisor becomes 1.5 times as large, and decay is two thirds as fast.
+      // With a P() of 0.5 the rate becomes two thirds as large, and so does decay.
       if (StoneEffects.Has(__instance, "Frigg")) Game.m_foodRate = __state / (1f + Stone.Find("Frigg").P());
     }
 

@@ -53,8 +53,8 @@ namespace UnityEngine
 
         public float this[int index]
         {
-            get { return index == 0 ? x : index == 1 ? y : z; }
-            set { if (index == 0) x = value; else if (index == 1) y = value; else z = value; }
+            get { return index == 0 ? x : index == 1 ? y : index == 2 ? z : throw new IndexOutOfRangeException("No axis " + index + " on a Vector3"); }
+            set { if (index == 0) x = value; else if (index == 1) y = value; else if (index == 2) z = value; else throw new IndexOutOfRangeException("No axis " + index + " on a Vector3"); }
         }
 
         public static Vector3 zero { get { return new Vector3(0, 0, 0); } }

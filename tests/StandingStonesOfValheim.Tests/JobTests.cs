@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
+using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -231,6 +232,28 @@ namespace StandingStonesOfValheim.Tests
             NextDay();
             Do("wait 4");
             Assert.True(light.intensity < 0.5f);
+
+            // Built again with a grip at the foot of Tyr's sword and a shield with no mesh.
+            GameObject sword = PrefabManager.Instance.GetPrefab("SwordBronze");
+            MeshFilter shield = PrefabManager.Instance.GetPrefab("ShieldWood").GetComponent<MeshFilter>();
+            Mesh mesh = shield.sharedMesh;
+            GameObject grip = new GameObject("attach");
+            grip.transform.SetParent(sword.transform, false);
+            shield.sharedMesh = null;
+            int built = PrefabManager.Container().childCount;
+            try
+            {
+                Assert.DoesNotContain("Could not build", Capture(StoneBuilder.RegisterLocations));
+                Transform tyr = Enumerable.Range(built, PrefabManager.Container().childCount - built).Select(PrefabManager.Container().GetChild).First(t => t.name == "SSoV_Tyr");
+                Transform leaning = tyr.GetComponentsInChildren<MeshFilter>().First(f => f.gameObject.name == "SwordBronze").transform;
+                Assert.True(leaning.GetChild(0).position.y < leaning.TransformPoint(new Vector3(0f, 0.6f, 0f)).y);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(grip);
+                shield.sharedMesh = mesh;
+                while (PrefabManager.Container().childCount > built) UnityEngine.Object.DestroyImmediate(PrefabManager.Container().GetChild(built).gameObject);
+            }
         }
     }
 }
