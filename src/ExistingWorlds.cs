@@ -269,17 +269,17 @@ namespace StandingStonesOfValheim
         // Every ZDO of the map within the radius of a point, looking only in the zones the radius reaches.
         private static IEnumerable<ZDO> Near(Dictionary<Vector2s, List<ZDO>> map, Vector3 p, float radius)
         {
-            // Searches a square of zones around p's zone, z zones out each way, with 64 units per
-            // zone as the divisor assumes; radius 50 gives z = 1, a 3 by 3 block, and radius 5 or
-            // 26 also gives 1.
+            // Searches a square of zones around p's zone, neighbours zones out each way, with 64
+            // units per zone as the divisor assumes; radius 50 gives neighbours = 1, a 3 by 3
+            // block, and radius 5 or 26 also gives 1.
             Vector2s zone = ZoneSystem.GetZone(p);
-            int z = Mathf.CeilToInt(radius / 64f);
-            for (int x = -z; x <= z; x++)
+            int neighbours = Mathf.CeilToInt(radius / 64f);
+            for (int x = -neighbours; x <= neighbours; x++)
             {
-                for (int s = -z; s <= z; s++)
+                for (int z = -neighbours; z <= neighbours; z++)
                 {
                     List<ZDO> list;
-                    if (!map.TryGetValue(new Vector2s(zone.x + x, zone.y + s), out list)) { continue; }
+                    if (!map.TryGetValue(new Vector2s(zone.x + x, zone.y + z), out list)) { continue; }
                     foreach (ZDO zdo in list)
                     {
                         Vector3 at = zdo.GetPosition();
@@ -393,14 +393,14 @@ namespace StandingStonesOfValheim
             Vector2s zone = ZoneSystem.GetZone(p);
             for (int x = -1; x <= 1; x++)
             {
-                for (int s = -1; s <= 1; s++)
+                for (int z = -1; z <= 1; z++)
                 {
                     ZoneSystem.LocationInstance there;
-                    if (!ZoneSystem.instance.m_locationInstances.TryGetValue(new Vector2s(zone.x + x, zone.y + s), out there) || there.m_location == null) { continue; }
+                    if (!ZoneSystem.instance.m_locationInstances.TryGetValue(new Vector2s(zone.x + x, zone.y + z), out there) || there.m_location == null) { continue; }
                     // Any location in the spot's own zone rules it out; a neighbour zone's
                     // location does so only within its larger radius plus 20, e.g. exterior 12 and
                     // interior 0 give 32 units.
-                    if (x == 0 && s == 0) { return No(Why.NearPlace); }
+                    if (x == 0 && z == 0) { return No(Why.NearPlace); }
                     float radius = Mathf.Max(there.m_location.m_exteriorRadius, there.m_location.m_interiorRadius) + 20f;
                     if (new Vector2(there.m_position.x - p.x, there.m_position.z - p.z).sqrMagnitude < radius * radius) { return No(Why.NearPlace); }
                 }
@@ -442,12 +442,12 @@ namespace StandingStonesOfValheim
             // Probes p's zone and eight points 16 units away along the axes and diagonals; a probe
             // lands in a neighbour zone only when p lies within 16 units of that edge.
             if (index.Terraformed.Count == 0) { return false; }
-            const float zone = 16f;
+            const float offset = 16f;
             for (int x = -1; x <= 1; x++)
             {
                 for (int z = -1; z <= 1; z++)
                 {
-                    if (index.Terraformed.Contains(ZoneSystem.GetZone(p + new Vector3(x * zone, 0f, z * zone)))) { return true; }
+                    if (index.Terraformed.Contains(ZoneSystem.GetZone(p + new Vector3(x * offset, 0f, z * offset)))) { return true; }
                 }
             }
             return false;
@@ -485,9 +485,9 @@ namespace StandingStonesOfValheim
             int spotsTried = 0;
             // Stops after 600 zones, or before starting a zone once 30 spots have passed every
             // check; the last zone can push the count to at most 32.
-            for (int zz = 0; zz < zones.Count && zz < 600 && spotsTried < 30; zz++)
+            for (int i = 0; i < zones.Count && i < 600 && spotsTried < 30; i++)
             {
-                Vector3 zonePos = ZoneSystem.GetZonePos(zones[zz]);
+                Vector3 zonePos = ZoneSystem.GetZonePos(zones[i]);
                 for (int n = 0; n < 3; n++)
                 {
                     // Random point within 24 units of the zone centre on each axis.
@@ -547,15 +547,15 @@ namespace StandingStonesOfValheim
             Dictionary<string, int> count = new Dictionary<string, int>();
             // Counts copies per stone among the world's location instances and records their
             // positions for the spacing check.
-            foreach (ZoneSystem.LocationInstance mine in zones.GetLocationList())
+            foreach (ZoneSystem.LocationInstance instance in zones.GetLocationList())
             {
-                if (mine.m_location == null) { continue; }
-                Stone fromIt = Stone.ByLocation(mine.m_location.m_prefabName);
-                if (fromIt == null) { continue; }
-                stones.Add(mine.m_position);
+                if (instance.m_location == null) { continue; }
+                Stone stone = Stone.ByLocation(instance.m_location.m_prefabName);
+                if (stone == null) { continue; }
+                stones.Add(instance.m_position);
                 int seen;
-                count.TryGetValue(fromIt.Id, out seen);
-                count[fromIt.Id] = seen + 1;
+                count.TryGetValue(stone.Id, out seen);
+                count[stone.Id] = seen + 1;
             }
             // Every zone nobody has been to yet, with its biome written down once.
             Dictionary<Vector2s, Heightmap.Biome> unexplored = new Dictionary<Vector2s, Heightmap.Biome>();
@@ -660,31 +660,31 @@ namespace StandingStonesOfValheim
             // A stone's unexplored count is its added total minus the copies placed in explored
             // land.
             int totalInExplored = 0, totalUnexplored = 0;
-            List<string> fromThem = new List<string>();
+            List<string> addedPerStone = new List<string>();
             foreach (Stone stone in Stone.All)
             {
                 int many; if (!added.TryGetValue(stone.Id, out many)) { continue; }
-                int th; addedInExplored.TryGetValue(stone.Id, out th);
-                totalInExplored += th; totalUnexplored += many - th;
+                int inLand; addedInExplored.TryGetValue(stone.Id, out inLand);
+                totalInExplored += inLand; totalUnexplored += many - inLand;
                 // E.g. 3 added with 1 in explored land gives "id 3 (1 in explored land)".
-                fromThem.Add(stone.Id + " " + many + (th > 0 ? " (" + th + " in explored land)" : ""));
+                addedPerStone.Add(stone.Id + " " + many + (inLand > 0 ? " (" + inLand + " in explored land)" : ""));
             }
             // The copies the rows couldn't place, with how many of each stone the world has now.
             List<string> shortfall = new List<string>();
             foreach (Stone stone in Stone.All)
             {
-                int here; count.TryGetValue(stone.Id, out here);
-                int then; added.TryGetValue(stone.Id, out then);
+                int already; count.TryGetValue(stone.Id, out already);
+                int earlier; added.TryGetValue(stone.Id, out earlier);
                 // A stone is short when existing plus added copies stay under CopiesPerStone; the
                 // world is marked done all the same.
-                if (here + then < Plugin.CopiesPerStone.Value) { shortfall.Add(stone.Id + " " + (here + then)); }
+                if (already + earlier < Plugin.CopiesPerStone.Value) { shortfall.Add(stone.Id + " " + (already + earlier)); }
             }
             if (shortfall.Count > 0) { Plugin.Log.LogInfo("Stones in existing worlds: no good spot left for every copy of: " + string.Join(", ", shortfall.ToArray()) + " (stones now in the world)"); }
             // The key is set only while the world is still the one the pass began in.
             if (!Left(zones))
             {
                 zones.SetGlobalKey(DoneKey);
-                string summary = fromThem.Count == 0 ? (shortfall.Count == 0 ? "every god already had its stones; nothing added." : "nothing added.") : "added " + (totalInExplored + totalUnexplored) + " stones, " + totalInExplored + " in explored land and " + totalUnexplored + " where nobody has been yet: " + string.Join(", ", fromThem.ToArray()) + ".";
+                string summary = addedPerStone.Count == 0 ? (shortfall.Count == 0 ? "every god already had its stones; nothing added." : "nothing added.") : "added " + (totalInExplored + totalUnexplored) + " stones, " + totalInExplored + " in explored land and " + totalUnexplored + " where nobody has been yet: " + string.Join(", ", addedPerStone.ToArray()) + ".";
                 Plugin.Log.LogInfo("Stones in existing worlds: " + summary);
                 if (tell != null) { tell("Stones in existing worlds: " + summary); }
             }
@@ -709,9 +709,9 @@ namespace StandingStonesOfValheim
                 int j = random.Next(i + 1);
                 Vector2s tmp = left[i]; left[i] = left[j]; left[j] = tmp;
             }
-            for (int zz = 0; zz < left.Count; zz++)
+            for (int i = 0; i < left.Count; i++)
             {
-                Vector3 zonePos = ZoneSystem.GetZonePos(left[zz]);
+                Vector3 zonePos = ZoneSystem.GetZonePos(left[i]);
                 // Five random tries per zone; the first spot passing Suits is taken, with no
                 // scoring.
                 for (int n = 0; n < 5; n++)
@@ -725,7 +725,7 @@ namespace StandingStonesOfValheim
                     yield break;
                 }
                 // Yields after every 150 zones walked.
-                if (zz % 150 == 149) { yield return null; }
+                if (i % 150 == 149) { yield return null; }
             }
         }
     }
