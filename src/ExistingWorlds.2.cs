@@ -113,8 +113,8 @@ namespace StandingStonesOfValheim
         // only the zones around it.
         private class Index
         {
-            internal readonly Dictionary<Vector2s, List<ZDO>> Buildings = new Dictionary<Vector2s, List<ZDO>>();
-            internal readonly Dictionary<Vector2s, List<ZDO>> Nature = new Dictionary<Vector2s, List<ZDO>>();
+            internal readonly Dictionary<Vector2i, List<ZDO>> Buildings = new Dictionary<Vector2i, List<ZDO>>();
+            internal readonly Dictionary<Vector2i, List<ZDO>> Nature = new Dictionary<Vector2i, List<ZDO>>();
         }
 
         private static Index BuildIndex()
@@ -128,24 +128,24 @@ namespace StandingStonesOfValheim
                 if (!(value is ZDO zdo)) continue;
                 Thing kind = KindOf(zdo.GetPrefab());
                 if (kind == Thing.Other) continue;
-                Dictionary<Vector2s, List<ZDO>> map = kind == Thing.Building ? index.Buildings : index.Nature;
-                Vector2s zone = ZoneSystem.GetZone(zdo.GetPosition());
+                Dictionary<Vector2i, List<ZDO>> map = kind == Thing.Building ? index.Buildings : index.Nature;
+                Vector2i zone = ZoneSystem.GetZone(zdo.GetPosition());
                 if (!map.TryGetValue(zone, out List<ZDO> list)) map[zone] = list = new List<ZDO>();
                 list.Add(zdo);
             }
             return index;
         }
 
-        private static IEnumerable<ZDO> Near(Dictionary<Vector2s, List<ZDO>> map, Vector3 p, float radius)
+        private static IEnumerable<ZDO> Near(Dictionary<Vector2i, List<ZDO>> map, Vector3 p, float radius)
         {
-            Vector2s zone = ZoneSystem.GetZone(p);
+            Vector2i zone = ZoneSystem.GetZone(p);
             // Zones are 64 m wide, so every radius used here (5, 12, 14, 26 and 50) needs only one
             // ring of neighbours, a 3×3 block. Distance is measured on the ground plane only, and
             // height is ignored.
             int neighbours = Mathf.CeilToInt(radius / 64f);
             for (int x = -neighbours; x <= neighbours; x++)
                 for (int z = -neighbours; z <= neighbours; z++)
-                    if (map.TryGetValue(new Vector2s(zone.x + x, zone.y + z), out List<ZDO> list))
+                    if (map.TryGetValue(new Vector2i(zone.x + x, zone.y + z), out List<ZDO> list))
                         foreach (ZDO entry in list)
                         {
                             Vector3 epos = entry.GetPosition();
@@ -233,10 +233,10 @@ namespace StandingStonesOfValheim
                 if (new Vector2(s.x - p.x, s.z - p.z).sqrMagnitude < spacing * spacing) return No(Why.NearStone);
 
             // Another location in the nine zones around it.
-            Vector2s zone = ZoneSystem.GetZone(p);
+            Vector2i zone = ZoneSystem.GetZone(p);
             for (int x = -1; x <= 1; x++)
                 for (int z = -1; z <= 1; z++)
-                    if (ZoneSystem.instance.m_locationInstances.TryGetValue(new Vector2s(zone.x + x, zone.y + z), out ZoneSystem.LocationInstance instance)
+                    if (ZoneSystem.instance.m_locationInstances.TryGetValue(new Vector2i(zone.x + x, zone.y + z), out ZoneSystem.LocationInstance instance)
                         && instance.m_location != null)
                     {
                         // Any location in the spot's own zone rules it out. In a neighbouring zone
@@ -288,13 +288,13 @@ namespace StandingStonesOfValheim
         // Random spots in zones the world has already generated, away from
         // anything built and from big rocks; of those that suit, the one with
         // the fewest trees and rocks near it wins.
-        private static bool FindExplored(Stone stone, HashSet<Vector2s> generated, Index index, List<Vector3> stones, System.Random random, out Vector3 spot)
+        private static bool FindExplored(Stone stone, HashSet<Vector2i> generated, Index index, List<Vector3> stones, System.Random random, out Vector3 spot)
         {
             spot = Vector3.zero;
             float best = float.MaxValue;
             float rockRadius = BigRockRadius(stone);
-            List<Vector2s> candidates = new List<Vector2s>();
-            foreach (Vector2s zone in generated)
+            List<Vector2i> candidates = new List<Vector2i>();
+            foreach (Vector2i zone in generated)
                 if (stone.Coast || (WorldGenerator.instance.GetBiome(ZoneSystem.GetZonePos(zone)) & stone.Biome) != Heightmap.Biome.None)
                     candidates.Add(zone);
 
@@ -303,7 +303,7 @@ namespace StandingStonesOfValheim
             for (int i = candidates.Count - 1; i > 0; i--)
             {
                 int j = random.Next(i + 1);
-                Vector2s swap = candidates[i];
+                Vector2i swap = candidates[i];
                 candidates[i] = candidates[j];
                 candidates[j] = swap;
             }
@@ -366,7 +366,7 @@ namespace StandingStonesOfValheim
         {
             ZoneSystem zones = ZoneSystem.instance;
             object generatedObject = generatedZones != null ? generatedZones.GetValue(zones) : null;
-            if (!(generatedObject is HashSet<Vector2s> generated) || registerLocation == null || spawnLocation == null)
+            if (!(generatedObject is HashSet<Vector2i> generated) || registerLocation == null || spawnLocation == null)
             {
                 Plugin.Log.LogWarning("Stones in existing worlds: this version of the game isn't the one the mod knows; nothing placed.");
                 yield break;
@@ -388,7 +388,7 @@ namespace StandingStonesOfValheim
                 existing[stone.Id] = n + 1;
             }
 
-            Dictionary<Vector2s, Heightmap.Biome> unexplored = new Dictionary<Vector2s, Heightmap.Biome>();
+            Dictionary<Vector2i, Heightmap.Biome> unexplored = new Dictionary<Vector2i, Heightmap.Biome>();
             int countedUnexplored = 0;
             // 158 zones × 64 m is about 10112 m, which is past the 9800 m cut below, so this
             // square covers the whole disc.
@@ -396,7 +396,7 @@ namespace StandingStonesOfValheim
             {
                 for (int z = -158; z <= 158; z++)
                 {
-                    Vector2s zone = new Vector2s(x, z);
+                    Vector2i zone = new Vector2i(x, z);
                     Vector3 zonePos = ZoneSystem.GetZonePos(zone);
                     if (zonePos.magnitude > 9800f) continue;
                     if (generated.Contains(zone) || zones.m_locationInstances.ContainsKey(zone)) continue;
@@ -529,20 +529,20 @@ namespace StandingStonesOfValheim
 
         // Random spots in the part of the world nobody has reached yet, in
         // zones of the stone's biome taken in random order.
-        private static IEnumerator FindUnexplored(Stone stone, Dictionary<Vector2s, Heightmap.Biome> unexplored, List<Vector3> stones, System.Random random, Found result)
+        private static IEnumerator FindUnexplored(Stone stone, Dictionary<Vector2i, Heightmap.Biome> unexplored, List<Vector3> stones, System.Random random, Found result)
         {
             result.Ok = false;
             // A coast stone may also start from a zone the game counts as ocean.
             Heightmap.Biome mine = stone.Coast ? stone.Biome | Heightmap.Biome.Ocean : stone.Biome;
-            List<Vector2s> mineZones = new List<Vector2s>();
-            foreach (KeyValuePair<Vector2s, Heightmap.Biome> entry in unexplored)
+            List<Vector2i> mineZones = new List<Vector2i>();
+            foreach (KeyValuePair<Vector2i, Heightmap.Biome> entry in unexplored)
                 if ((entry.Value & mine) != Heightmap.Biome.None && !ZoneSystem.instance.m_locationInstances.ContainsKey(entry.Key))
                     mineZones.Add(entry.Key);
 
             for (int i = mineZones.Count - 1; i > 0; i--)
             {
                 int j = random.Next(i + 1);
-                Vector2s swap = mineZones[i];
+                Vector2i swap = mineZones[i];
                 mineZones[i] = mineZones[j];
                 mineZones[j] = swap;
             }

@@ -178,12 +178,12 @@ namespace StandingStonesOfValheim
             /// Keyed by the zone of each ZDO's position; Nature holds both Natural and BigRock
             /// ZDOs.
             /// </summary>
-            internal readonly Dictionary<Vector2s, List<ZDO>> Buildings = new Dictionary<Vector2s, List<ZDO>>();
-            internal readonly Dictionary<Vector2s, List<ZDO>> Nature = new Dictionary<Vector2s, List<ZDO>>();
+            internal readonly Dictionary<Vector2i, List<ZDO>> Buildings = new Dictionary<Vector2i, List<ZDO>>();
+            internal readonly Dictionary<Vector2i, List<ZDO>> Nature = new Dictionary<Vector2i, List<ZDO>>();
             /// <summary>
             /// Only whether a zone holds terrain edits is kept, not the edits themselves.
             /// </summary>
-            internal readonly HashSet<Vector2s> Terraformed = new HashSet<Vector2s>();
+            internal readonly HashSet<Vector2i> Terraformed = new HashSet<Vector2i>();
         }
 
         /// <summary>
@@ -202,9 +202,9 @@ namespace StandingStonesOfValheim
                 if (zdo == null) { continue; }
                 Thing kind = KindOf(zdo.GetPrefab());
                 if (kind == Thing.Other) { continue; }
-                Vector2s zone = ZoneSystem.GetZone(zdo.GetPosition());
+                Vector2i zone = ZoneSystem.GetZone(zdo.GetPosition());
                 if (kind == Thing.Terrain) { index.Terraformed.Add(zone); continue; }
-                Dictionary<Vector2s, List<ZDO>> map = kind == Thing.Building ? index.Buildings : index.Nature;
+                Dictionary<Vector2i, List<ZDO>> map = kind == Thing.Building ? index.Buildings : index.Nature;
                 List<ZDO> list;
                 if (!map.TryGetValue(zone, out list)) { map[zone] = list = new List<ZDO>(); }
                 list.Add(zdo);
@@ -267,19 +267,19 @@ namespace StandingStonesOfValheim
         private class Found { internal bool Ok; internal Vector3 Spot; }
 
         // Every ZDO of the map within the radius of a point, looking only in the zones the radius reaches.
-        private static IEnumerable<ZDO> Near(Dictionary<Vector2s, List<ZDO>> map, Vector3 p, float radius)
+        private static IEnumerable<ZDO> Near(Dictionary<Vector2i, List<ZDO>> map, Vector3 p, float radius)
         {
             // Searches a square of zones around p's zone, neighbours zones out each way, with 64
             // units per zone as the divisor assumes; radius 50 gives neighbours = 1, a 3 by 3
             // block, and radius 5 or 26 also gives 1.
-            Vector2s zone = ZoneSystem.GetZone(p);
+            Vector2i zone = ZoneSystem.GetZone(p);
             int neighbours = Mathf.CeilToInt(radius / 64f);
             for (int x = -neighbours; x <= neighbours; x++)
             {
                 for (int z = -neighbours; z <= neighbours; z++)
                 {
                     List<ZDO> list;
-                    if (!map.TryGetValue(new Vector2s(zone.x + x, zone.y + z), out list)) { continue; }
+                    if (!map.TryGetValue(new Vector2i(zone.x + x, zone.y + z), out list)) { continue; }
                     foreach (ZDO zdo in list)
                     {
                         Vector3 at = zdo.GetPosition();
@@ -295,7 +295,7 @@ namespace StandingStonesOfValheim
         private static bool Build(ZoneSystem.ZoneLocation location, Stone stone, Vector3 spot, Index index, System.Random random)
         {
             ZoneSystem zones = ZoneSystem.instance;
-            Vector2s key = ZoneSystem.GetZone(spot);
+            Vector2i key = ZoneSystem.GetZone(spot);
             try
             {
                 // Registers first so the zone has an instance for this location, then spawns it
@@ -390,13 +390,13 @@ namespace StandingStonesOfValheim
                 // StoneSpacing away on x and z.
                 if (new Vector2(q.x - p.x, q.z - p.z).sqrMagnitude < spacing * spacing) { return No(Why.NearStone); }
             }
-            Vector2s zone = ZoneSystem.GetZone(p);
+            Vector2i zone = ZoneSystem.GetZone(p);
             for (int x = -1; x <= 1; x++)
             {
                 for (int z = -1; z <= 1; z++)
                 {
                     ZoneSystem.LocationInstance there;
-                    if (!ZoneSystem.instance.m_locationInstances.TryGetValue(new Vector2s(zone.x + x, zone.y + z), out there) || there.m_location == null) { continue; }
+                    if (!ZoneSystem.instance.m_locationInstances.TryGetValue(new Vector2i(zone.x + x, zone.y + z), out there) || there.m_location == null) { continue; }
                     // Any location in the spot's own zone rules it out; a neighbour zone's
                     // location does so only within its larger radius plus 20, e.g. exterior 12 and
                     // interior 0 give 32 units.
@@ -461,7 +461,7 @@ namespace StandingStonesOfValheim
 
         // A spot for the stone in explored land: the explored zones of its land in a shuffled order, three random spots in each,
         // and of the spots that pass, the one with the fewest trees and rocks around it.
-        private static bool FindExplored(Stone stone, HashSet<Vector2s> generated, Index index, List<Vector3> stones, System.Random random, out Vector3 spot)
+        private static bool FindExplored(Stone stone, HashSet<Vector2i> generated, Index index, List<Vector3> stones, System.Random random, out Vector3 spot)
         {
             // Spot stays zero when nothing passes; callers go by the return value, not the spot.
             spot = Vector3.zero;
@@ -470,8 +470,8 @@ namespace StandingStonesOfValheim
             float bigRockRadius = BigRockRadius(stone);
             // Coast stones take every explored zone; the others take only zones whose centre biome
             // matches.
-            List<Vector2s> zones = new List<Vector2s>();
-            foreach (Vector2s zone in generated)
+            List<Vector2i> zones = new List<Vector2i>();
+            foreach (Vector2i zone in generated)
             {
                 if (stone.Coast || (WorldGenerator.instance.GetBiome(ZoneSystem.GetZonePos(zone)) & stone.Biome) != Heightmap.Biome.None) { zones.Add(zone); }
             }
@@ -480,7 +480,7 @@ namespace StandingStonesOfValheim
             for (int i = zones.Count - 1; i > 0; i--)
             {
                 int j = random.Next(i + 1);
-                Vector2s tmp = zones[i]; zones[i] = zones[j]; zones[j] = tmp;
+                Vector2i tmp = zones[i]; zones[i] = zones[j]; zones[j] = tmp;
             }
             int spotsTried = 0;
             // Stops after 600 zones, or before starting a zone once 30 spots have passed every
@@ -529,7 +529,7 @@ namespace StandingStonesOfValheim
         {
             // Kept so Left can tell whether the world changed during a yield.
             ZoneSystem zones = ZoneSystem.instance;
-            HashSet<Vector2s> generated = generatedZones != null && zones != null ? generatedZones.GetValue(zones) as HashSet<Vector2s> : null;
+            HashSet<Vector2i> generated = generatedZones != null && zones != null ? generatedZones.GetValue(zones) as HashSet<Vector2i> : null;
             // Both the reflected zone set and the method signatures must match before anything is
             // placed.
             if (generated == null || !GameMatches())
@@ -558,7 +558,7 @@ namespace StandingStonesOfValheim
                 count[stone.Id] = seen + 1;
             }
             // Every zone nobody has been to yet, with its biome written down once.
-            Dictionary<Vector2s, Heightmap.Biome> unexplored = new Dictionary<Vector2s, Heightmap.Biome>();
+            Dictionary<Vector2i, Heightmap.Biome> unexplored = new Dictionary<Vector2i, Heightmap.Biome>();
             int zonesLeft = 0;
             // Zones from -158 to 158 on each axis whose centre lies within 9800 units of the
             // origin, minus explored zones and zones that already hold a location.
@@ -566,7 +566,7 @@ namespace StandingStonesOfValheim
             {
                 for (int z = -158; z <= 158; z++)
                 {
-                    Vector2s zone = new Vector2s(x, z);
+                    Vector2i zone = new Vector2i(x, z);
                     Vector3 zonePos = ZoneSystem.GetZonePos(zone);
                     if (zonePos.magnitude > 9800f) { continue; }
                     if (generated.Contains(zone) || zones.m_locationInstances.ContainsKey(zone)) { continue; }
@@ -691,14 +691,14 @@ namespace StandingStonesOfValheim
         }
 
         // Walks the zones nobody has been to, in a shuffled order, and takes the first spot that suits the stone.
-        private static IEnumerator FindUnexplored(Stone stone, Dictionary<Vector2s, Heightmap.Biome> unexplored, List<Vector3> stones, System.Random random, Found result)
+        private static IEnumerator FindUnexplored(Stone stone, Dictionary<Vector2i, Heightmap.Biome> unexplored, List<Vector3> stones, System.Random random, Found result)
         {
             // Cleared first, so a search that runs out of zones reports failure.
             result.Ok = false;
             // Coast stones also accept zones whose centre biome is ocean.
             Heightmap.Biome biome = stone.Coast ? stone.Biome | Heightmap.Biome.Ocean : stone.Biome;
-            List<Vector2s> left = new List<Vector2s>();
-            foreach (KeyValuePair<Vector2s, Heightmap.Biome> one in unexplored)
+            List<Vector2i> left = new List<Vector2i>();
+            foreach (KeyValuePair<Vector2i, Heightmap.Biome> one in unexplored)
             {
                 // Zones that gained a location since the list was made are skipped.
                 if ((one.Value & biome) == Heightmap.Biome.None || ZoneSystem.instance.m_locationInstances.ContainsKey(one.Key)) { continue; }
@@ -707,7 +707,7 @@ namespace StandingStonesOfValheim
             for (int i = left.Count - 1; i > 0; i--)
             {
                 int j = random.Next(i + 1);
-                Vector2s tmp = left[i]; left[i] = left[j]; left[j] = tmp;
+                Vector2i tmp = left[i]; left[i] = left[j]; left[j] = tmp;
             }
             for (int i = 0; i < left.Count; i++)
             {

@@ -33,13 +33,13 @@ namespace StandingStonesOfValheim
             // A spot that is already cleared stays cleared, and without location instances there
             // is nothing to check.
             if (__result || __instance.m_locationInstances == null) return;
-            Vector2s zone = ZoneSystem.GetZone(point);
+            Vector2i zone = ZoneSystem.GetZone(point);
             // Checks the point's own zone and its eight neighbours, because a stone near a zone
             // border can reach across it.
             for (int x = -1; x <= 1; x++) for (int z = -1; z <= 1; z++)
                 {
                     ZoneSystem.LocationInstance instance;
-                    if (!__instance.m_locationInstances.TryGetValue(new Vector2s(zone.x + x, zone.y + z), out instance) || instance.m_location == null) continue;
+                    if (!__instance.m_locationInstances.TryGetValue(new Vector2i(zone.x + x, zone.y + z), out instance) || instance.m_location == null) continue;
                     Stone stone = Stone.ByLocation(instance.m_location.m_prefabName);
                     if (stone == null) continue;
                     float radius = ((int)stone.Biome & 100) != 0 ? BigRockRadius : Radius;

@@ -14,13 +14,13 @@ internal static class StoneClearing
   {
     // A point that is already clear, or a world without location instances yet, needs no check.
     if (__result || __instance.m_locationInstances == null) return;
-    Vector2s center = ZoneSystem.GetZone(point);
+    Vector2i center = ZoneSystem.GetZone(point);
     // The point's zone and its eight neighbours are searched, because a ring can reach across a
     // zone border.
     for (int x = -1; x <= 1; x++)
       for (int z = -1; z <= 1; z++)
       {
-        if (!__instance.m_locationInstances.TryGetValue(new Vector2s(center.x + x, center.y + z), out ZoneSystem.LocationInstance location) || location.m_location == null) continue;
+        if (!__instance.m_locationInstances.TryGetValue(new Vector2i(center.x + x, center.y + z), out ZoneSystem.LocationInstance location) || location.m_location == null) continue;
         Stone stone = Stone.ByLocation(location.m_location.m_prefabName);
         if (stone == null) continue;
         // Any of the three biome flags on the stone gives the wider ring.

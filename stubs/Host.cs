@@ -84,7 +84,7 @@ public class Game : MonoBehaviour
         Directory.CreateDirectory(Path.GetDirectoryName(WorldPath));
         var lines = new List<string> { "uid\t" + ZNet.instance.GetWorldUID(), "seed\t" + WorldGenerator.instance.GetSeed(), "time\t" + Num(ZNet.instance.GetTimeSeconds()), "generated\t" + zones.LocationsGenerated };
         foreach (string key in zones.GetGlobalKeys()) lines.Add("key\t" + key);
-        foreach (Vector2s zone in zones.GetGeneratedZones()) lines.Add("zone\t" + zone.x + "\t" + zone.y);
+        foreach (Vector2i zone in zones.GetGeneratedZones()) lines.Add("zone\t" + zone.x + "\t" + zone.y);
         foreach (ZoneSystem.LocationInstance i in zones.GetLocationList())
             lines.Add("location\t" + i.m_location.m_prefabName + "\t" + Num(i.m_position.x) + "\t" + Num(i.m_position.y) + "\t" + Num(i.m_position.z) + "\t" + i.m_placed);
         foreach (ZDO zdo in ZDOMan.instance.All())
@@ -120,7 +120,7 @@ public class Game : MonoBehaviour
                 case "time": ZNet.instance.m_netTime = double.Parse(parts[1], CultureInfo.InvariantCulture); break;
                 case "generated": zones.LocationsGenerated = bool.Parse(parts[1]); break;
                 case "key": zones.SetGlobalKey(parts[1]); break;
-                case "zone": zones.GetGeneratedZones().Add(new Vector2s(int.Parse(parts[1]), int.Parse(parts[2]))); break;
+                case "zone": zones.GetGeneratedZones().Add(new Vector2i(int.Parse(parts[1]), int.Parse(parts[2]))); break;
                 case "location":
                     ZoneSystem.ZoneLocation location = zones.m_locations.Find(l => l.m_prefabName == parts[1]);
                     var at = new Vector3(F(parts[2]), F(parts[3]), F(parts[4]));

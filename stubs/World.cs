@@ -18,12 +18,12 @@ public static class StringExtensionMethods
     }
 }
 
-public struct Vector2s : IEquatable<Vector2s>
+public struct Vector2i : IEquatable<Vector2i>
 {
-    public short x, y;
-    public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; }
-    public bool Equals(Vector2s other) { return x == other.x && y == other.y; }
-    public override bool Equals(object obj) { return obj is Vector2s other && Equals(other); }
+    public int x, y;
+    public Vector2i(int x, int y) { this.x = x; this.y = y; }
+    public bool Equals(Vector2i other) { return x == other.x && y == other.y; }
+    public override bool Equals(object obj) { return obj is Vector2i other && Equals(other); }
     public override int GetHashCode() { return x * 65536 + y; }
     public override string ToString() { return "(" + x + ", " + y + ")"; }
 }
@@ -117,8 +117,8 @@ public class ZoneSystem : MonoBehaviour
 
     public static ZoneSystem instance;
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
-    public Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
-    private HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
+    public Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
+    private HashSet<Vector2i> m_generatedZones = new HashSet<Vector2i>();
     private readonly HashSet<string> m_globalKeys = new HashSet<string>();
     // Nature that grows in each zone: prefab names registered in ZNetScene by the host.
     public string[] m_vegetation = new string[0];
@@ -127,15 +127,15 @@ public class ZoneSystem : MonoBehaviour
 
     private void Awake() { instance = this; }
 
-    public static Vector2s GetZone(Vector3 point) { return new Vector2s(Mathf.FloorToInt((point.x + ZoneSize / 2f) / ZoneSize), Mathf.FloorToInt((point.z + ZoneSize / 2f) / ZoneSize)); }
-    public static Vector3 GetZonePos(Vector2s zone) { return new Vector3(zone.x * ZoneSize, 0f, zone.y * ZoneSize); }
+    public static Vector2i GetZone(Vector3 point) { return new Vector2i(Mathf.FloorToInt((point.x + ZoneSize / 2f) / ZoneSize), Mathf.FloorToInt((point.z + ZoneSize / 2f) / ZoneSize)); }
+    public static Vector3 GetZonePos(Vector2i zone) { return new Vector3(zone.x * ZoneSize, 0f, zone.y * ZoneSize); }
     public static bool IsLavaPreHeightmap(Vector3 point, float lavaValue) { return WorldGenerator.instance != null && WorldGenerator.instance.GetLava(point) > lavaValue; }
 
     public List<LocationInstance> GetLocationList() { return new List<LocationInstance>(m_locationInstances.Values); }
     public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name); }
     public void SetGlobalKey(string name) { m_globalKeys.Add(name); }
     public IEnumerable<string> GetGlobalKeys() { return m_globalKeys; }
-    public HashSet<Vector2s> GetGeneratedZones() { return m_generatedZones; }
+    public HashSet<Vector2i> GetGeneratedZones() { return m_generatedZones; }
 
     public void GenerateLocationsIfNeeded()
     {
@@ -152,7 +152,7 @@ public class ZoneSystem : MonoBehaviour
         int placed = 0, zones = (int)(WorldGenerator.WorldRadius / ZoneSize);
         for (int attempt = 0; attempt < 100000 && placed < location.m_quantity; attempt++)
         {
-            var zone = new Vector2s(random.Next(-zones, zones + 1), random.Next(-zones, zones + 1));
+            var zone = new Vector2i(random.Next(-zones, zones + 1), random.Next(-zones, zones + 1));
             if (m_locationInstances.ContainsKey(zone)) continue;
             float range = Mathf.Max(0f, ZoneSize / 2f - location.m_exteriorRadius);
             Vector3 p = GetZonePos(zone) + new Vector3((float)(random.NextDouble() * 2 - 1) * range, 0f, (float)(random.NextDouble() * 2 - 1) * range);
@@ -209,7 +209,7 @@ public class ZoneSystem : MonoBehaviour
 
     private void RegisterLocation(ZoneLocation location, Vector3 pos, bool generated)
     {
-        Vector2s zone = GetZone(pos);
+        Vector2i zone = GetZone(pos);
         if (m_locationInstances.ContainsKey(zone)) throw new InvalidOperationException("Zone " + zone + " already has a location");
         m_locationInstances[zone] = new LocationInstance { m_location = location, m_position = pos, m_placed = generated };
     }
@@ -219,7 +219,7 @@ public class ZoneSystem : MonoBehaviour
         GameObject go = UnityEngine.Object.Instantiate(location.m_prefab, pos, rot);
         go.name = location.m_prefabName;
         go.SetActive(true);
-        Vector2s zone = GetZone(pos);
+        Vector2i zone = GetZone(pos);
         LocationInstance instance;
         if (m_locationInstances.TryGetValue(zone, out instance)) { instance.m_placed = true; m_locationInstances[zone] = instance; }
         if (location.m_clearArea && ZDOMan.instance != null)
@@ -236,7 +236,7 @@ public class ZoneSystem : MonoBehaviour
             if (instance.m_placed) SpawnLocation(instance.m_location, 0, instance.m_position, Quaternion.identity, SpawnMode.Full, new List<GameObject>(), false);
     }
 
-    private void GenerateZone(Vector2s zone)
+    private void GenerateZone(Vector2i zone)
     {
         m_generatedZones.Add(zone);
         LocationInstance instance;
@@ -260,11 +260,11 @@ public class ZoneSystem : MonoBehaviour
         if (!LocationsGenerated || ZNet.instance == null || !ZNet.instance.IsServer()) return;
         foreach (Player player in Player.s_players)
         {
-            Vector2s center = GetZone(player.transform.position);
+            Vector2i center = GetZone(player.transform.position);
             for (int x = -m_activeArea; x <= m_activeArea; x++)
                 for (int z = -m_activeArea; z <= m_activeArea; z++)
                 {
-                    var zone = new Vector2s(center.x + x, center.y + z);
+                    var zone = new Vector2i(center.x + x, center.y + z);
                     if (!m_generatedZones.Contains(zone)) GenerateZone(zone);
                 }
         }
