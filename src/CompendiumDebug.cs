@@ -14,7 +14,7 @@ namespace StandingStonesOfValheim
 {
   // A diagnosis of truncated compendium pages: the text as laid out is logged next to what was
   // sent, so whether the client got it all or not is clear from the log. Logs only when
-  // DebugLogging is on.
+  // DebugLog is on.
   [HarmonyPatch(typeof(TextsDialog), nameof(TextsDialog.ShowText), new System.Type[] { typeof(TextsDialog.TextInfo) })]
   static class CompendiumDebug
   {

@@ -29,11 +29,11 @@ namespace StandingStonesOfValheim
             Player player = Player.m_localPlayer;
             if (player == null || !Pressed(Plugin.DailyKey.Value)) return;
             // An Alt or AltGr held down that is not part of the shortcut means the press was meant for something else.
-            bool usesModifier = false;
+            bool usesAlt = false;
             // Notes whether the configured shortcut itself includes an Alt key, in which case a
             // held Alt is expected.
-            foreach (KeyCode modifier in Plugin.DailyKey.Value.Modifiers) if (modifier == KeyCode.LeftAlt || modifier == KeyCode.RightAlt || modifier == KeyCode.AltGr) usesModifier = true;
-            if (!usesModifier && (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) || Input.GetKey(KeyCode.AltGr))) return;
+            foreach (KeyCode modifier in Plugin.DailyKey.Value.Modifiers) if (modifier == KeyCode.LeftAlt || modifier == KeyCode.RightAlt || modifier == KeyCode.AltGr) usesAlt = true;
+            if (!usesAlt && (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) || Input.GetKey(KeyCode.AltGr))) return;
             if (AltarPanel.IsOpen || player.IsDead() || takeInput != null && !(bool)takeInput.Invoke(player, null)) return;
             Powers.CallDaily(player);
         }

@@ -62,7 +62,7 @@ namespace StandingStonesOfValheim
         internal static void RegisterEffects()
         {
             var baldr = Stone.Find(Baldr);
-            var freya = Stone.Find(Freyja);
+            var freyja = Stone.Find(Freyja);
             var hel = Stone.Find("Hel");
 
             var ward = ScriptableObject.CreateInstance<SE_Timed>();
@@ -75,7 +75,7 @@ namespace StandingStonesOfValheim
             var blessing = ScriptableObject.CreateInstance<SE_Blessing>();
             blessing.name = BlessingName;
             blessing.m_name = "$ssov_freyja_blessing";
-            blessing.m_icon = Runes.Icon(freya.Rune, new Color(1f, 0.55f, 0.7f), "FreyjaBlessing");
+            blessing.m_icon = Runes.Icon(freyja.Rune, new Color(1f, 0.55f, 0.7f), "FreyjaBlessing");
             ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(blessing, false));
 
             // Hel's mark comes off on its own once the mark's time is over.
@@ -372,9 +372,9 @@ namespace StandingStonesOfValheim
     {
         public override string GetTooltipString()
         {
-            var freya = Stone.Find("Freyja");
+            var freyja = Stone.Find("Freyja");
             return Texts.Get("ssov_freyja_blessing_tooltip",
-                Mathf.RoundToInt(freya.V(0)).ToString(), Mathf.RoundToInt(freya.V(1)).ToString());
+                Mathf.RoundToInt(freyja.V(0)).ToString(), Mathf.RoundToInt(freyja.V(1)).ToString());
         }
 
         public override void ModifyAttack(Skills.SkillType skill, ref HitData hitData)

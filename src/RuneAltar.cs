@@ -28,19 +28,19 @@ namespace StandingStonesOfValheim
         internal static void Register()
         {
             // The first base that exists wins. If none exists, the altar is not registered at all.
-            GameObject original = null;
+            GameObject altar = null;
             string basePrefab = "";
             foreach (string candidate in Bases)
             {
                 if (PrefabManager.Instance.GetPrefab(candidate) != null)
                 {
-                    original = PrefabManager.Instance.CreateClonedPrefab(PrefabName, candidate);
+                    altar = PrefabManager.Instance.CreateClonedPrefab(PrefabName, candidate);
                     basePrefab = candidate;
                     break;
                 }
             }
 
-            if (original == null)
+            if (altar == null)
             {
                 Plugin.Log.LogWarning("No vegvisir or runestone to make the rune altar from; the altar is left out.");
                 return;
@@ -53,7 +53,7 @@ namespace StandingStonesOfValheim
                 // A pass that removes nothing ends the loop. After four passes, whatever is left
                 // stays on the prefab.
                 bool removed = false;
-                foreach (MonoBehaviour behaviour in original.GetComponentsInChildren<MonoBehaviour>(true))
+                foreach (MonoBehaviour behaviour in altar.GetComponentsInChildren<MonoBehaviour>(true))
                 {
                     if (!(behaviour is ZNetView))
                     {
@@ -67,56 +67,56 @@ namespace StandingStonesOfValheim
                 if (!removed)
                     break;
             }
-            foreach (Rigidbody body in original.GetComponentsInChildren<Rigidbody>(true))
+            foreach (Rigidbody body in altar.GetComponentsInChildren<Rigidbody>(true))
                 Object.DestroyImmediate(body);
 
-            ZNetView view = original.GetComponent<ZNetView>();
+            ZNetView view = altar.GetComponent<ZNetView>();
             if (view == null)
-                view = original.AddComponent<ZNetView>();
+                view = altar.AddComponent<ZNetView>();
             // A persistent net view keeps the placed altar when the world is saved.
             view.m_persistent = true;
 
             // Scale to the altar's height and stand it on its foot, centred.
-            Bounds bounds = Bounds(original, original.transform);
+            Bounds bounds = Bounds(altar, altar.transform);
             // Example: meshes 3.4 tall give a scale of 0.5, so the altar stands 1.7 tall. With no
             // meshes the bounds have zero size and the scale is left as it was.
             if (bounds.size.y > 0.01f)
-                original.transform.localScale = Vector3.one * (Height / bounds.size.y);
+                altar.transform.localScale = Vector3.one * (Height / bounds.size.y);
             // The bounds are measured in the root's own space, and changing the root's localScale
             // does not affect that space, so these offsets stay correct after the scaling above.
             // Shifting every child puts the bottom centre of the meshes at the root's origin.
-            foreach (Transform child in original.transform)
+            foreach (Transform child in altar.transform)
                 child.localPosition -= new Vector3(bounds.center.x, bounds.min.y, bounds.center.z);
             // Measure again after the shift so the hitbox below matches where the meshes now sit.
-            bounds = Bounds(original, original.transform);
+            bounds = Bounds(altar, altar.transform);
 
             GameObject hitbox = new GameObject("SSoV_Hitbox");
             hitbox.layer = LayerMask.NameToLayer("piece");
-            hitbox.transform.SetParent(original.transform, false);
+            hitbox.transform.SetParent(altar.transform, false);
             hitbox.transform.localPosition = bounds.center;
             hitbox.AddComponent<BoxCollider>().size = bounds.size;
 
-            StoneBuilder.Tint(original, new Color(0.65f, 0.8f, 1f));
+            StoneBuilder.Tint(altar, new Color(0.65f, 0.8f, 1f));
 
             // The bounds are unscaled local units, so they are rescaled to world size. Example: 2
             // x 3.4 x 2 becomes 1 x 1.7 x 1.
             Vector3 size = bounds.size * (Height / Mathf.Max(bounds.size.y, 0.01f));
             Plugin.Debug("Rune altar from " + basePrefab + ": size " + size.ToString("F2")
-                + ", renderers " + original.GetComponentsInChildren<Renderer>(true).Length);
+                + ", renderers " + altar.GetComponentsInChildren<Renderer>(true).Length);
 
-            Piece piece = original.AddComponent<Piece>();
+            Piece piece = altar.AddComponent<Piece>();
             piece.m_name = Token;
             piece.m_description = "$ssov_altar_desc";
             piece.m_icon = Runes.Icon(Rune.Ansuz, new Color(0.75f, 0.85f, 1f), "Altar");
 
-            WearNTear wear = original.AddComponent<WearNTear>();
+            WearNTear wear = altar.AddComponent<WearNTear>();
             wear.m_materialType = WearNTear.MaterialType.Stone;
             wear.m_health = 1500f;
             wear.m_noRoofWear = true;
             wear.m_noSupportWear = true;
             CopyEffects(piece, wear);
 
-            original.AddComponent<RuneAltarPiece>();
+            altar.AddComponent<RuneAltarPiece>();
 
             PieceConfig config = new PieceConfig();
             config.Name = Token;
@@ -129,7 +129,7 @@ namespace StandingStonesOfValheim
                 new RequirementConfig("Stone", 20, 0, true),
                 new RequirementConfig("Wood", 10, 0, true)
             };
-            PieceManager.Instance.AddPiece(new CustomPiece(original, false, config));
+            PieceManager.Instance.AddPiece(new CustomPiece(altar, false, config));
             Plugin.Debug("Registered the rune altar");
         }
 
@@ -173,14 +173,14 @@ namespace StandingStonesOfValheim
             // Without the stone wall, the altar has no place, hit or destroy effects.
             if (donor == null)
                 return;
-            Piece dp = donor.GetComponent<Piece>();
-            WearNTear dw = donor.GetComponent<WearNTear>();
-            if (dp != null)
-                piece.m_placeEffect = dp.m_placeEffect;
-            if (dw != null)
+            Piece donorPiece = donor.GetComponent<Piece>();
+            WearNTear donorWear = donor.GetComponent<WearNTear>();
+            if (donorPiece != null)
+                piece.m_placeEffect = donorPiece.m_placeEffect;
+            if (donorWear != null)
             {
-                wear.m_destroyedEffect = dw.m_destroyedEffect;
-                wear.m_hitEffect = dw.m_hitEffect;
+                wear.m_destroyedEffect = donorWear.m_destroyedEffect;
+                wear.m_hitEffect = donorWear.m_hitEffect;
             }
         }
 

@@ -228,10 +228,9 @@ namespace StandingStonesOfValheim
                 GameObject go = new GameObject("SSoV_Rune");
                 go.transform.SetParent(root.transform, false);
 
-                // The value is a z position, 0.04 outside each face. The far copy is turned 180
-                // degrees so both face outward.
-                float x = side == 0 ? b.min.z - 0.04f : b.max.z + 0.04f;
-                go.transform.localPosition = new Vector3(b.center.x, b.min.y + b.size.y * 0.62f, x);
+                // 0.04 outside each face. The far copy is turned 180 degrees so both face outward.
+                float z = side == 0 ? b.min.z - 0.04f : b.max.z + 0.04f;
+                go.transform.localPosition = new Vector3(b.center.x, b.min.y + b.size.y * 0.62f, z);
                 go.transform.localRotation = Quaternion.Euler(0, side == 0 ? 0 : 180, 0);
                 go.transform.localScale = Vector3.one * size;
 
@@ -512,9 +511,9 @@ namespace StandingStonesOfValheim
             // lies against the surface on the side it comes out from.
             Move(go, raw, new Vector3(x, -0.02f, side * (faceDepth + raw.size.z * 0.5f)));
 
-            LeanOnStone lean_ = go.AddComponent<LeanOnStone>();
-            lean_.m_pillar = pillarTransform;
-            lean_.m_side = side;
+            LeanOnStone leanOnStone = go.AddComponent<LeanOnStone>();
+            leanOnStone.m_pillar = pillarTransform;
+            leanOnStone.m_side = side;
 
             Plugin.Debug("  " + name + " leaning ("
                 + (shield ? "shield" : "weapon") + ", grip "
@@ -672,13 +671,13 @@ namespace StandingStonesOfValheim
         }
 
         // Sits the object's base on the given point, centred on it horizontally.
-        private static void Move(GameObject go, Bounds local_, Vector3 pos)
+        private static void Move(GameObject go, Bounds bounds, Vector3 pos)
         {
             Vector3 lp = go.transform.localPosition;
             // The object is a direct child of the root, so its position moves 1:1 in root space.
             // Bounds centred at x 0.3 with min.y 0.5, moved to (0, -0.35, 0), shift by -0.3 in x
             // and -0.85 in y.
-            go.transform.localPosition = new Vector3(lp.x + pos.x - local_.center.x, lp.y + pos.y - local_.min.y, lp.z + pos.z - local_.center.z);
+            go.transform.localPosition = new Vector3(lp.x + pos.x - bounds.center.x, lp.y + pos.y - bounds.min.y, lp.z + pos.z - bounds.center.z);
         }
 
         // Bounds in the root's own space. MeshFilter vertices are in the object's space and the
@@ -722,15 +721,14 @@ namespace StandingStonesOfValheim
         // children are variants that are not shown, and counting them would distort the size.
         private static bool ActiveBelow(Transform t, Transform top)
         {
-            Transform x = t;
-            while (x != null && x != top)
+            while (t != null && t != top)
             {
-                if (!x.gameObject.activeSelf)
+                if (!t.gameObject.activeSelf)
                 {
                     return false;
                 }
 
-                x = x.parent;
+                t = t.parent;
             }
 
             return top.gameObject.activeSelf;
