@@ -116,8 +116,7 @@ namespace StandingStonesOfValheim
                     Icon(row.Stone, -405, y);
                     Text(Localization.instance.Localize(row.Stone.NameToken), -245, y, 260, 18, gui.AveriaSerifBold, TextAnchor.MiddleLeft, Color.Lerp(row.Stone.Glow, Color.white, 0.55f));
                     row.Info = Text("", 120, y, 400, 15, gui.AveriaSerif, TextAnchor.MiddleLeft, Color.white);
-                    Row local = row;
-                    row.Button = Button("", 360, y, () => Clicked(local));
+                    row.Button = Button("", 360, y, () => Clicked(row));
                     row.ButtonLabel = row.Button.GetComponentInChildren<Text>();
                     rows.Add(row);
                 }

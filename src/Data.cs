@@ -192,7 +192,7 @@ namespace StandingStonesOfValheim
                 if (!hashes.TryGetValue(stone.Id, out hash)) continue;
                 // A reference comparison: only the exact Stone object returned for the saved
                 // active id counts.
-                bool shouldHave = (object)stone == (object)active;
+                bool shouldHave = stone == active;
                 bool have = seMan.HaveStatusEffect(hash);
                 // Effects are added or removed only on a mismatch, so repeated calls leave correct
                 // effects untouched; with no active stone, every stone effect is removed.

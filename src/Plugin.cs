@@ -31,7 +31,7 @@ namespace StandingStonesOfValheim
         /// Resource-name prefix for embedded translations; the text between it and ".json" is the
         /// language.
         /// </summary>
-        const string Embedded = "SSoV." + "Translations.";
+        const string Embedded = "SSoV.Translations.";
         internal static string OverrideFolder { get { return Path.Combine(Path.Combine(Paths.ConfigPath, "StandingStonesOfValheim"), "Translations"); } }
 
         internal static void LoadOwn()
@@ -59,7 +59,7 @@ namespace StandingStonesOfValheim
             Plugin.Debug("Loaded " + fromResources + " built-in and " + fromFiles + " translation files");
         }
 
-        static readonly System.Reflection.MethodInfo addWord = AccessTools.Method(typeof(Localization), nameof(Localization.AddWord));
+        static readonly MethodInfo addWord = AccessTools.Method(typeof(Localization), nameof(Localization.AddWord));
         /// <summary>
         /// The last language overrides were applied for, so the info line is logged only when the
         /// language changes.

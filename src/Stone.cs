@@ -122,8 +122,7 @@ namespace StandingStonesOfValheim
             // Slot {i} in the effect text is Values[i]. Numbers are rounded to whole numbers for
             // display only, so 12.6 shows as "13".
             string[] numbers = new string[Values.Length];
-            int i;
-            for (i = 0; i < Values.Length; i++)
+            for (int i = 0; i < Values.Length; i++)
             {
                 numbers[i] = Mathf.RoundToInt(V(i)).ToString();
             }
