@@ -24,8 +24,8 @@ namespace StandingStonesOfValheim
     static class StoneClearing
     {
         /// <summary>
-        /// Horizontal radii in world units; a stone whose biome value gives a nonzero bitwise AND
-        /// with 100 gets the larger one.
+        /// Horizontal radii in world units; a stone of the mountains, the ash lands or the deep
+        /// north gets the larger one.
         /// </summary>
         const float Radius = 14f, BigRockRadius = 26f;
         static void Postfix(ZoneSystem __instance, Vector3 point, ref bool __result)
@@ -42,7 +42,7 @@ namespace StandingStonesOfValheim
                     if (!__instance.m_locationInstances.TryGetValue(new Vector2i(zone.x + x, zone.y + z), out instance) || instance.m_location == null) continue;
                     Stone stone = Stone.ByLocation(instance.m_location.m_prefabName);
                     if (stone == null) continue;
-                    float radius = ((int)stone.Biome & 100) != 0 ? BigRockRadius : Radius;
+                    float radius = (stone.Biome & (Heightmap.Biome.Mountain | Heightmap.Biome.AshLands | Heightmap.Biome.DeepNorth)) != Heightmap.Biome.None ? BigRockRadius : Radius;
                     Vector3 p = instance.m_position;
                     // Compares squared horizontal distances (x and z only, height ignored), so no
                     // square root is needed; an offset of (10, 10) gives 200, which is outside the
