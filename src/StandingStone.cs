@@ -124,8 +124,6 @@ namespace StandingStonesOfValheim
             StoneEvents.PlayChooseEffect(player);
         }
 
-        // StandingStone.cs doesn't use Interactable's UseItem
-
         public bool UseItem(Humanoid user, ItemDrop.ItemData item)
         {
             // No item can be used on a stone.
